@@ -82,6 +82,7 @@ public sealed class Settings
 
     public void Save() => Json.Save(Path.Combine(Profile, "settings.json"), this);
 
+    [System.Text.Json.Serialization.JsonIgnore]
     public string? Token
     {
         get
@@ -110,4 +111,16 @@ public sealed class Settings
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Agon");
     public static string DefaultProfile => Path.Combine(AgonRoot, "Launcher");
     public static string DefaultInstallDir => Path.Combine(AgonRoot, "Game");
+}
+
+internal sealed class Opts
+{
+    private readonly Dictionary<string, string?> _d = new(StringComparer.OrdinalIgnoreCase);
+    public Opts(string[] a)
+    {
+        for (int i = 0; i < a.Length; i++)
+            if (a[i].StartsWith("--")) _d[a[i][2..]] = (i + 1 < a.Length && !a[i + 1].StartsWith("--")) ? a[++i] : null;
+    }
+    public bool Has(string k) => _d.ContainsKey(k);
+    public string? Get(string k) => _d.TryGetValue(k, out var v) ? v : null;
 }
