@@ -166,15 +166,3 @@ internal static class Program
         return form.ExitCode;
     }
 }
-
-internal sealed class Opts
-{
-    private readonly Dictionary<string, string?> _d = new(StringComparer.OrdinalIgnoreCase);
-    public Opts(string[] a)
-    {
-        for (int i = 0; i < a.Length; i++)
-            if (a[i].StartsWith("--")) _d[a[i][2..]] = (i + 1 < a.Length && !a[i + 1].StartsWith("--")) ? a[++i] : null;
-    }
-    public bool Has(string k) => _d.ContainsKey(k);
-    public string? Get(string k) => _d.TryGetValue(k, out var v) ? v : null;
-}
