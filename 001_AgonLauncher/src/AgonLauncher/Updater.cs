@@ -50,6 +50,8 @@ public sealed class Updater : IDisposable
     readonly string[] _roots;       // the base URL, then each mirror
     readonly HttpClient _http = new();
     string? _docBase;               // Channel.BaseUrl of the channel in use
+    // Chunks of local files by path, size and write time, so Apply does not split again what Check split.
+    readonly Dictionary<(string, long, DateTime), Dictionary<string, Chunk>> _localChunks = new();
 
     public Updater(Settings settings, string installDir, string baseUrl, string token, Action<string> log, IEnumerable<string>? mirrors = null)
     {
@@ -72,6 +74,8 @@ public sealed class Updater : IDisposable
     string InstalledManifest => Path.Combine(State, "manifest.json");
     string JournalPath => Path.Combine(State, "commit.json");
     string PrereqsPath => Path.Combine(State, "prereqs.json");
+    /// <summary>A whole file in staging, named by its SHA-256.</summary>
+    string Staged(string sha) => Path.Combine(Staging, sha);
 
     sealed record Move(string Sha256, string Path);
     sealed record Journal(List<Move> Moves, List<string> Delete, byte[] Manifest, byte[] Sig);
@@ -91,7 +95,7 @@ public sealed class Updater : IDisposable
     /// </summary>
     async Task<T> Send<T>(Func<string, Uri> where, Func<HttpResponseMessage, Task<T>> read, CancellationToken ct)
     {
-        var why = "no address to ask";
+        var why = "";
         foreach (var root in _roots)
         {
             try
@@ -161,8 +165,12 @@ public sealed class Updater : IDisposable
     /// <summary>The chunks of the file now at the entry's path, by SHA-256.</summary>
     Dictionary<string, Chunk> LocalChunks(FileEntry f)
     {
-        var path = PathRules.Under(_dir, f.Path);
-        return File.Exists(path) ? Chunker.SplitFile(path).Chunks.DistinctBy(c => c.Sha256).ToDictionary(c => c.Sha256) : new();
+        var fi = new FileInfo(PathRules.Under(_dir, f.Path));
+        if (!fi.Exists) return new();
+        var key = (fi.FullName, fi.Length, fi.LastWriteTimeUtc);
+        if (!_localChunks.TryGetValue(key, out var chunks))
+            _localChunks[key] = chunks = Chunker.SplitFile(fi.FullName).Chunks.DistinctBy(c => c.Sha256).ToDictionary(c => c.Sha256);
+        return chunks;
     }
 
     public Task<CheckResult> Check(Channel ch, bool verify, IProgress<ProgressInfo>? progress = null, CancellationToken ct = default) => Task.Run(async () =>
@@ -208,7 +216,7 @@ public sealed class Updater : IDisposable
         var delete = installed?.Files.Select(f => f.Path)
             .Where(p => !keys.Contains(PathRules.Key(p)) && File.Exists(PathRules.Under(_dir, p))).ToList() ?? new();
         // Staged files and chunks that the local file already holds are not fetched again.
-        var estimate = need.Where(f => !File.Exists(Path.Combine(Staging, f.Sha256))).Sum(f =>
+        var estimate = need.Where(f => !File.Exists(Staged(f.Sha256))).Sum(f =>
         {
             if (f.Blob != null) return f.Blob.Size;
             var local = LocalChunks(f);
@@ -228,7 +236,7 @@ public sealed class Updater : IDisposable
     public Task Apply(CheckResult r, IProgress<ProgressInfo>? progress = null, CancellationToken ct = default) => Task.Run(async () =>
     {
         if (GameRunning(r.Manifest)) throw new PatchException("The game is running from the install folder. Close it and try again.", ExitCodes.GameRunning);
-        var toWrite = r.Need.Where(f => !File.Exists(Path.Combine(Staging, f.Sha256))).Sum(f => f.Size);
+        var toWrite = r.Need.Where(f => !File.Exists(Staged(f.Sha256))).Sum(f => f.Size);
         var free = DebugFreeSpace ?? new DriveInfo(Path.GetFullPath(_dir)).AvailableFreeSpace;
         if (toWrite > free) throw new PatchException($"Not enough free space: {toWrite:N0} bytes to write, {free:N0} bytes free.", ExitCodes.DiskFull);
         Directory.CreateDirectory(Staging);
@@ -250,7 +258,7 @@ public sealed class Updater : IDisposable
         }
         foreach (var f in r.Need)
         {
-            var staged = Path.Combine(Staging, f.Sha256);
+            var staged = Staged(f.Sha256);
             if (File.Exists(staged)) { _log("already staged: " + f.Path); continue; }
             var part = staged + ".part";
             string sha;
@@ -301,7 +309,7 @@ public sealed class Updater : IDisposable
     {
         for (var i = 0; i < j.Moves.Count; i++)
         {
-            var staged = Path.Combine(Staging, j.Moves[i].Sha256);
+            var staged = Staged(j.Moves[i].Sha256);
             if (!File.Exists(staged)) continue;   // moved before the run stopped
             var dest = PathRules.Under(_dir, j.Moves[i].Path);
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
