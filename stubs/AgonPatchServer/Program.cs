@@ -138,8 +138,9 @@ public static class Program
         {
             var lv = One(o, "launcher-version") ?? throw new ArgumentException("--launcher needs --launcher-version");
             var rel = $"launcher/{lv}/AgonLauncher.exe";
-            Files.WriteAtomic(Path.Combine(root, rel), File.ReadAllBytes(exe));
-            ch.Launcher = new LauncherInfo { Path = rel, Size = new FileInfo(exe).Length, Sha256 = Hash.Sha256File(exe), Version = lv };
+            var bytes = File.ReadAllBytes(exe);
+            Files.WriteAtomic(Path.Combine(root, rel), bytes);
+            ch.Launcher = new LauncherInfo { Path = rel, Size = bytes.Length, Sha256 = Hash.Sha256(bytes), Version = lv };
         }
         WriteSigned(root, "channel.json", Json.Bytes(ch), key);
         Console.WriteLine($"published {version} ({m.Files.Count} files, {m.TotalSize:N0} bytes) as serial {ch.Serial}");
