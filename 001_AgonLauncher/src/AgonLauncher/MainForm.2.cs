@@ -14,6 +14,8 @@ internal sealed class NotesView : Control
     private readonly Font _h1 = new(Theme.Serif, 16f, FontStyle.Bold);
     private readonly Font _h2 = new(Theme.Serif, 12f, FontStyle.Bold);
     private readonly Font _body = new("Segoe UI", 10f);
+    private readonly Font _caption = new("Segoe UI", 8f, FontStyle.Bold);
+    private readonly Font _bullet = new("Segoe UI", 7f);
 
     public NotesView() { DoubleBuffered = true; BackColor = Color.FromArgb(28, 21, 13); SetStyle(ControlStyles.Selectable, true); }
 
@@ -40,7 +42,7 @@ internal sealed class NotesView : Control
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
         var pad = 18; var y = 14 - _scroll;
         var inner = Width - pad * 2;
-        TextRenderer.DrawText(g, "PATCH NOTES", new Font("Segoe UI", 8f, FontStyle.Bold), new Point(pad, y), Theme.GoldDark);
+        TextRenderer.DrawText(g, "PATCH NOTES", _caption, new Point(pad, y), Theme.GoldDark);
         y += 22;
         // Dropping \r lets CRLF and LF text split the same way.
         foreach (var raw in _md.Replace("\r", "").Split('\n'))
@@ -53,7 +55,7 @@ internal sealed class NotesView : Control
             if (line.StartsWith("# ")) { f = _h1; c = Theme.Gold; text = line[2..]; gap = 8; }
             else if (line.StartsWith("## ")) { f = _h2; c = Theme.Gold; text = line[3..]; gap = 4; y += 6; }
             else if (line.StartsWith("### ")) { f = _h2; c = Theme.Text; text = line[4..]; gap = 2; }
-            else if (line.StartsWith("- ") || line.StartsWith("* ")) { indent = 16; text = line[2..]; TextRenderer.DrawText(g, "◆", new Font("Segoe UI", 7f), new Point(pad + 2, y + 4), Theme.GoldDark); }
+            else if (line.StartsWith("- ") || line.StartsWith("* ")) { indent = 16; text = line[2..]; TextRenderer.DrawText(g, "◆", _bullet, new Point(pad + 2, y + 4), Theme.GoldDark); }
             else if (line.Length == 0) { y += 8; continue; }
             // strip simple inline markup
             text = text.Replace("**", "").Replace("`", "");

@@ -28,6 +28,7 @@ internal sealed class MainForm : Form
     readonly LinkLabel _menu = new() { Text = "Settings ▾", AutoSize = true, LinkColor = Theme.Gold,
                                        ActiveLinkColor = Theme.Text, BackColor = Color.Transparent };
     Color _statusColor = Theme.Dim;
+    ContextMenuStrip? _settingsMenu;
     readonly System.Windows.Forms.Timer _statusTimer = new() { Interval = 60_000 };
     CancellationTokenSource _cts = new();
     readonly List<string> _log = new();
@@ -377,16 +378,16 @@ internal sealed class MainForm : Form
             var body = await http.GetByteArrayAsync(new Uri(new Uri(_u.BaseUrl), "status.json"));
             SetStatus(Json.Parse<ServerStatus>(body));
             if (_r is { UpToDate: true })
-                _action.Enabled = _r.Status?.State != "maintenance" ||
-                                  Json.Parse<ServerStatus>(body).State != "maintenance";
+                _action.Enabled = Json.Parse<ServerStatus>(body).State != "maintenance";
         }
         catch { }
     }
 
     void ShowMenu()
     {
-        // A new menu is built on each open.
-        var m = new ContextMenuStrip { BackColor = Theme.Panel, ForeColor = Theme.Text, ShowImageMargin = false };
+        // A new menu is built on each open, and the previous one is disposed.
+        _settingsMenu?.Dispose();
+        var m = _settingsMenu = new ContextMenuStrip { BackColor = Theme.Panel, ForeColor = Theme.Text, ShowImageMargin = false };
         m.Items.Add("Verify / repair game files", null, async (_, _) => await CheckNow(fullVerify: true));
         m.Items.Add("Change invite token…", null, async (_, _) =>
             { if (AskToken("New invite token:")) await CheckNow(); });
