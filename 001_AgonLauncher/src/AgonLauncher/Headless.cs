@@ -1,4 +1,3 @@
-using Agon.Patch;
 namespace AgonLauncher;
 
 // Headless mode: same core as the GUI.
