@@ -46,16 +46,16 @@ internal static class Headless
                 await u.Apply(r);
                 // A full verify runs after applying, and any file that still differs exits with 5.
                 var v = await u.Check(ch, verify: true);
-                if (!v.UpToDate) { L($"ERROR post-install verify: {v.Need.Count} file(s) still differ"); return 5; }
+                if (!v.UpToDate) { L($"ERROR post-install verify: {v.Need.Count} file(s) still differ"); return ExitCodes.VerifyFailed; }
                 L($"post-install full verify OK ({v.Manifest.Files.Count} files, {v.Manifest.TotalSize:N0} bytes)");
             }
             // A pending prerequisite only logs a warning, and the exit code stays 0.
             if (!u.RunPrereqs(r.Manifest, runMs: !o.Has("no-prereqs"))) L("WARNING a prerequisite still needs to run");
             if (u.WriteClientConfig(ch) is { } cfg) L("client config written: " + cfg);
             if (o.Has("play")) u.Play(r.Manifest, ch);
-            return 0;
+            return ExitCodes.Ok;
         }
         catch (PatchException e) { L("ERROR " + e.Message); return e.ExitCode; }
-        catch (Exception e) { L("ERROR " + e); return 1; }
+        catch (Exception e) { L("ERROR " + e); return ExitCodes.Generic; }
     }
 }

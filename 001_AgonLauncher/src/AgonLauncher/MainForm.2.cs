@@ -151,7 +151,7 @@ internal static class Program
         // swapped it. A later start removes it.
         SelfUpdate.CleanupOld();
         if (opts.Has("print-version"))
-        { Console.WriteLine($"AgonLauncher {Baked.LauncherVersion} (release key {Signing.KeyId(Baked.PublicKeyPem)}, base {Baked.BaseUrl}{(Baked.Mirrors.Length > 0 ? ", mirrors " + string.Join(' ', Baked.Mirrors) : "")})"); return 0; }
+        { Console.WriteLine($"AgonLauncher {Baked.LauncherVersion} (release key {Signing.KeyId(Baked.PublicKeyPem)}, base {Baked.BaseUrl}{(Baked.Mirrors.Length > 0 ? ", mirrors " + string.Join(' ', Baked.Mirrors) : "")})"); return ExitCodes.Ok; }
 
         var settings = Settings.Load(opts.Get("profile") ?? Settings.DefaultProfile);
         // These options are saved into the profile, so they persist for later runs.

@@ -180,7 +180,7 @@ internal sealed class MainForm : Form
         _phase.Text = msg; _phase.ForeColor = Theme.Red;
         _action.Text = "Retry"; _action.Enabled = true; _menu.Enabled = true;
         _busy = false;
-        ExitCode = 1;
+        ExitCode = ExitCodes.Generic;
     }
 
     // ------------------------------------------------------------------ startup
@@ -276,7 +276,7 @@ internal sealed class MainForm : Form
             if (SelfUpdate.IsNeeded(_ch) && await SelfUpdate.Run(u, _ch, Log, MakeProgress(), _cts.Token))
             {
                 SelfUpdate.Restart(_rawArgs.Where(a => a != "--after-self-update"));
-                ExitCode = 10;
+                ExitCode = ExitCodes.SelfUpdated;
                 Close();
                 return;
             }
@@ -308,7 +308,7 @@ internal sealed class MainForm : Form
                     : $"Update available: {_r.Manifest.Version}");
             }
         }
-        catch (PatchException pe) when (pe.ExitCode == 3)
+        catch (PatchException pe) when (pe.ExitCode == ExitCodes.TokenRejected)
         {
             // Exit code 3 means the token was missing or rejected. Each accepted prompt retries,
             // and cancelling the dialog ends the loop.

@@ -36,7 +36,7 @@ public static class SelfUpdate
             // The rejected file is removed before throwing, and exit code 2 reaches the headless
             // caller.
             File.Delete(tmp);
-            throw new PatchException("REFUSED launcher update: hash does not match the signed channel", 2);
+            throw new PatchException("REFUSED launcher update: hash does not match the signed channel", ExitCodes.BadSignature);
         }
         var old = exe + ".old";
         if (File.Exists(old)) File.Delete(old);          // a running exe can be renamed but not overwritten
