@@ -269,7 +269,7 @@ internal sealed class MainForm : Form
             var u = NewUpdater();
             if (u.RecoverIfNeeded()) Log("finished an interrupted install");
 
-            (_ch, var _) = await u.FetchChannel(_cts.Token);
+            (_ch, _) = await u.FetchChannel(_cts.Token);
 
             // The launcher updates itself before checking the game. Exit code 10 marks a restart,
             // and the old flag is not forwarded again.
@@ -376,9 +376,10 @@ internal sealed class MainForm : Form
             // The token header is sent only when a token is stored.
             if (!string.IsNullOrEmpty(_settings.Token)) http.DefaultRequestHeaders.Add("X-Agon-Token", _settings.Token);
             var body = await http.GetByteArrayAsync(new Uri(new Uri(_u.BaseUrl), "status.json"));
-            SetStatus(Json.Parse<ServerStatus>(body));
+            var status = Json.Parse<ServerStatus>(body);
+            SetStatus(status);
             if (_r is { UpToDate: true })
-                _action.Enabled = Json.Parse<ServerStatus>(body).State != "maintenance";
+                _action.Enabled = status.State != "maintenance";
         }
         catch { }
     }
