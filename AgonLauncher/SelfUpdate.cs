@@ -21,7 +21,6 @@ public static class SelfUpdate
     {
         if (!IsNeeded(ch)) return false;
         var info = ch.Launcher!;
-        // dotnet-hosted: nothing to swap
         var exe = ExePath;
         // Under dotnet.exe the process path is the host rather than the launcher, so nothing is
         // swapped.
